@@ -1,0 +1,12 @@
+namespace LoadConfigExe
+{
+    /// <summary>
+    /// Holds no state or behaviour.
+    /// </summary>
+    internal class LoadConfigExe
+    {
+        public LoadConfigExe()
+        {
+        }
+    }
+}
