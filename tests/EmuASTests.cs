@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using EmuAS;
+using EmuCM;
 using Microsoft.Win32;
 using Xunit;
 
@@ -17,7 +18,6 @@ namespace Tests
 		private const string CONNECTED = "The emulator is connected using ActiveSync.";
 		private const string PPC = "Pocket PC 2003 SE Emulator";
 		private const string SP = "Smartphone 2003 Emulator";
-		private static readonly string s_state = Path.Combine(Path.GetTempPath(), "EmuStub");
 
 		static EmuASTests()
 		{
@@ -28,8 +28,8 @@ namespace Tests
 		public EmuASTests()
 		{
 			SetActiveSyncVersion(3, 7);
-			if (Directory.Exists(s_state))
-				Directory.Delete(s_state, true);
+			if (Directory.Exists(EmulatorState.Root))
+				Directory.Delete(EmulatorState.Root, true);
 		}
 
 		private static void SetActiveSyncVersion(int major, int minor)
@@ -50,11 +50,6 @@ namespace Tests
 			return EmuASForm.ConnectEmulator(cfg, deviceName, 5000);
 		}
 
-		private static string EmulatorDir(string vmid)
-		{
-			return Path.Combine(s_state, vmid);
-		}
-
 		[Fact]
 		public void ConnectsPocketPCEmulatorUsingActiveSync()
 		{
@@ -66,7 +61,7 @@ namespace Tests
 			Assert.Equal(12, rk.GetValue("ConnectTypesAllowed"));
 			Assert.Equal("COM1", rk.GetValue("SerialPort"));
 
-			string dir = EmulatorDir("{6b4a1c8e-3f2d-4e5a-9b7c-1d2e3f4a5b6c}");
+			string dir = EmulatorState.MachineDir("{6b4a1c8e-3f2d-4e5a-9b7c-1d2e3f4a5b6c}");
 			Assert.Equal(new[] {"loadconfig.exe as.xml", "loadconfig.exe enable_ppc_registry.xml",
 				"repllog.exe /remote /all /h /p:all", @"\windows\ConmanClient.exe /stop"},
 				File.ReadAllLines(Path.Combine(dir, "process.log")));
@@ -79,7 +74,7 @@ namespace Tests
 			Assert.Equal(CONNECTED, Connect(SP));
 
 			Assert.Equal(new[] {"loadconfig.exe as.xml", "repllog.exe /remote /all /h /p:all", @"\ConmanClient.exe /stop"},
-				File.ReadAllLines(Path.Combine(EmulatorDir("{2c7d9e0f-5a1b-4c3d-8e6f-7a8b9c0d1e2f}"), "process.log")));
+				File.ReadAllLines(Path.Combine(EmulatorState.MachineDir("{2c7d9e0f-5a1b-4c3d-8e6f-7a8b9c0d1e2f}"), "process.log")));
 		}
 
 		[Fact]
