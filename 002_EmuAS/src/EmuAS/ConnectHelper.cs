@@ -110,7 +110,7 @@ namespace EmuAS
 
 		/// <summary>
 		/// Returns the first emulator device whose name matches exactly, or null. The transport
-		/// test here is case-sensitive, unlike the lower-cased test in GetAllDevices.
+		/// is lower-cased before the test, as in GetAllDevices.
 		/// </summary>
 		public IDevice GetDeviceByName(string DeviceName)
 		{
@@ -150,7 +150,7 @@ namespace EmuAS
 						{
 
 							// we only handle transport "Emulator" here		
-							if (((INode)iDevice).FindProperty("CurrentTransport") == "emulator") 
+							if (((INode)iDevice).FindProperty("CurrentTransport").ToLower() == "emulator") 
 							{
 								string strDeviceName = ((INode)iDevice).Name;
 								if (strDeviceName == DeviceName)
