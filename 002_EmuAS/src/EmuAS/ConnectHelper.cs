@@ -475,6 +475,7 @@ namespace EmuAS
 				string strvsVer = "7.1";
 				rk = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\VisualStudio\"+strvsVer+@"\General");
 				lcid = Int32.Parse(rk.GetValue("UILanguage").ToString());
+				rk.Close();
 			}
 			catch
 			{}

@@ -339,6 +339,7 @@ namespace EmuAS
 				}
 				catch (Exception e)
 				{
+					if (null != rk) rk.Close();
 					Err("Unable to set ActiveSync registry " + valueName + ".\n" + e.ToString());
 					return false;
 				}
@@ -366,6 +367,7 @@ namespace EmuAS
 				}
 				catch (Exception e)
 				{
+					if (null != rk) rk.Close();
 					Err("Unable to set ActiveSync registry value " + valueName + ".\n" + e.ToString());
 					return false;
 				}
@@ -392,11 +394,13 @@ namespace EmuAS
 				}
 				catch (Exception e)
 				{
+					if (null != rk) rk.Close();
 					Err("Unable to set ActiveSync registry value " + valueName + ".\n" + e.ToString());
 					return false;
 				}
 			}
 
+			rk.Close();
 			return true;
 		}
 
@@ -416,6 +420,7 @@ namespace EmuAS
 	
 				int MajorVersion = Int32.Parse(rk.GetValue("MajorVersion").ToString());
 				int MinorVersion = Int32.Parse(rk.GetValue("MinorVersion").ToString());
+				rk.Close();
 				
 				if (MajorVersion < 3 || ((MajorVersion == 3) && (MinorVersion < 7)))
 				{
