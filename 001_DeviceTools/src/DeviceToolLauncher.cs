@@ -33,7 +33,7 @@ namespace DeviceTools
 				System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo();
 				psi.FileName=BATname;
 				psi.WindowStyle=System.Diagnostics.ProcessWindowStyle.Hidden;
-				psi.Arguments="\"" + PMDir + @"\bin\wce420";
+				psi.Arguments="\"" + PMDir + @"\bin\wce420" + "\"";
 				System.IO.StreamWriter st = new System.IO.StreamWriter(BATname, false);
 				// The batch file takes the folder as its first argument; /d lets cd also switch
 				// drives, and "start ." opens the folder in the file browser.
