@@ -252,8 +252,7 @@ namespace EmuAS
 
 			try
 			{
-				string cmdEmuLine = "";
-				cmdEmuLine = GetEmuCmdLine(dvcEmu);
+				string cmdEmuLine = GetEmuCmdLine(dvcEmu);
 
 				// m_VMID is set by GetEmuCmdLine on the line above, so that call must come first.
 				System.Guid emuGuid = new Guid(m_VMID);
@@ -370,11 +369,9 @@ namespace EmuAS
 				// Return id for a  starting process.
 				iProcessId = m_iServer.StartProcess(cmdName, cmdArgs);
 				// Waiting for process to finish
-				bool n;
 				for (int i=0;i<5;i++)
 				{
-					n = m_iServer.GetProcessExitCode(iProcessId, ref exitCode);
-					if (n)
+					if (m_iServer.GetProcessExitCode(iProcessId, ref exitCode))
 						break;
 					System.Threading.Thread.Sleep(500);
 				}

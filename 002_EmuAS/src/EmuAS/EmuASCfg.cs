@@ -121,8 +121,7 @@ namespace EmuAS
 			// test copying the xml files
 			foreach (string s in s_files)
 			{
-				string source = s;
-				source = m_tempDir + s;
+				string source = m_tempDir + s;
 
 				if (!helper.CopyToDevice(source, s))
 				{
@@ -288,7 +287,7 @@ namespace EmuAS
 
 		private string GetHostname()
 		{
-			return Environment.MachineName.ToString();
+			return Environment.MachineName;
 		}
 
 		/// <summary>
