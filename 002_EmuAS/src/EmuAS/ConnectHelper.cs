@@ -447,13 +447,13 @@ namespace EmuAS
 		/// Writes only when debug is on. It appends to EmuAs.log in the temp folder, opening and
 		/// closing the file on every call.
 		/// </summary>
-		private void LogError(string str1, string str2)
+		private void LogError(string header, string msg)
 		{
 			if (m_bDebug)
 			{
 				string strLogpath = Path.GetTempPath() + "EmuAs.log";
 				StreamWriter sw = new StreamWriter(strLogpath, true);
-				sw.WriteLine(DateTime.Now.ToString() + " "  + str1 + str2 + "\n\n");
+				sw.WriteLine(DateTime.Now.ToString() + " "  + header + msg + "\n\n");
 				sw.Close();
 			}
 		}
